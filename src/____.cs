@@ -326,7 +326,7 @@ namespace Daemon_MP3_Recorder
                 if (n == 0)
                 { return; }///如果没有写入，则退出方法
                 if (n < 0)
-                { n += m_最后成功读取或写入的缓冲区位置; }
+                { n += this.缓冲区大小; }
 
                 ///数据暂存缓冲区中，应该复制的字节数
                 size = this.m_数据暂存缓冲区_写位置 - this.m_数据暂存缓冲区_读位置;

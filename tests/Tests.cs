@@ -78,12 +78,12 @@ public class Tests
         Assert.Equal(delivered, BitConverter.ToInt32(wav.ToArray(), 40));
     }
 
-    static byte[] Play(bool clearFirst)
+    static byte[] Play(bool clearFirst, int units = 4)
     {
         string output = TempFile();
         Environment.SetEnvironmentVariable("PLAYBACK_OUTPUT", output);
         byte[] data = Pattern(3000);
-        var player = new WavePlayer(Rate, 2, 16, 4, 880);
+        var player = new WavePlayer(Rate, 2, 16, units, 880);
 
         player.写入播放数据(data, data.Length);
         if (clearFirst)
@@ -103,6 +103,10 @@ public class Tests
         int start = Array.FindIndex(played, b => b != 0);
         Assert.True(start >= 0);
         Assert.Equal(Pattern(3000), played.Skip(start).Take(3000));
+
+        // With two units the ring holds less than the data, and each wake after the wrap fills it.
+        played = Play(false, 2);
+        Assert.Equal(Pattern(3000), played.Skip(Array.FindIndex(played, b => b != 0)).Take(3000));
     }
 
     [Fact]
