@@ -47,9 +47,9 @@ namespace Daemon_MP3_Recorder
             m_Writer.Write(data_size);
             m_Writer.Write("WAVE".ToCharArray());
             m_Writer.Write("fmt ".ToCharArray());
-            // The fmt chunk body is 16 bytes, and format tag 1 means PCM.
+            // The fmt chunk body is 16 bytes, and the format tag is PCM.
             m_Writer.Write(16);
-            m_Writer.Write((short)1);
+            m_Writer.Write((short)WaveFormatTag.Pcm);
             m_Writer.Write(mWavFormat.Channels);
             m_Writer.Write(mWavFormat.SamplesPerSecond);
             m_Writer.Write(mWavFormat.AverageBytesPerSecond);
@@ -62,8 +62,7 @@ namespace Daemon_MP3_Recorder
         //创建捕捉设备
         Capture 创建捕捉设备()
         {
-            Capture dev = new Capture();
-            return dev;
+            return new Capture();
         }
 
         //创建捕捉缓冲区
@@ -86,7 +85,7 @@ namespace Daemon_MP3_Recorder
             {
                 // The stop path sets this signal, so the loop wakes and sees the stop flag even
                 // when no capture notification arrives.
-                m_信号量.WaitOne(-1, true);
+                m_信号量.WaitOne(Timeout.Infinite, true);
                 RecordCapturedData();
             }
         }
@@ -211,14 +210,13 @@ namespace Daemon_MP3_Recorder
                     m_Writer.Seek(40, SeekOrigin.Begin);
                     m_Writer.Write(m_所有处理数据统计);
                 }
-                var stream = m_Writer.BaseStream;
                 m_Writer.Flush();
 
 
                 //关闭文件
                 if (同时关闭写入流)
                 {
-                    stream.Close();
+                    m_Writer.BaseStream.Close();
                 }
             }
         }
