@@ -12,9 +12,9 @@ namespace Microsoft.DirectX.DirectSound
 {
     public enum WaveFormatTag { Pcm = 1 }
 
-    public enum LockFlag { None = 0, FromWriteCursor = 1 }
+    public enum LockFlag { FromWriteCursor = 1 }
 
-    public enum BufferPlayFlags { Default = 0, Looping = 1 }
+    public enum BufferPlayFlags { Looping = 1 }
 
     public enum CooperativeLevel { Normal = 1 }
 
